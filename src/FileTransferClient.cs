@@ -785,6 +785,13 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                 {
                     ClientGroup obj = (ClientGroup)mClientMap[binaryFileId];
 
+                    // No group when nothing subscribed this id, as in a local download: there is
+                    // no waiter to release.
+                    if (obj == null)
+                    {
+                        return;
+                    }
+
                     // Only the first result is kept, so a repeat call cannot overwrite the result
                     // that subscribers are reading.
                     if (!obj.isCompleted)
