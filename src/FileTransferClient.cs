@@ -766,7 +766,8 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
         public void SyncPrimary(Guid binaryFileId, string tempLoc, Exception exception)
         {
 
-            while (true)
+            // Each pass that does not finish sleeps here, after the finally has released the lock.
+            for (; ; Thread.Sleep(200))
             {
                 try
                 {
@@ -775,8 +776,6 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                 catch (Exception ex)
                 {
                     _Logger.LogError(ex, AppLoggerMessages.Delegate_FTCM_AcquireWriteLockError);
-
-                    Thread.Sleep(200);
 
                     continue;
                 }
@@ -803,7 +802,6 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
                     if (obj.GetSubscribers().Count != 0)
                     {
-                        Thread.Sleep(200);
                         continue;
                     }
 
@@ -827,7 +825,8 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
         public string SyncSecondary(Guid binaryFileId, FileTransferClient client)
         {
             ClientGroup obj;
-            while (true)
+            // Each pass that does not finish sleeps here, after the finally has released the lock.
+            for (; ; Thread.Sleep(200))
             {
                 try
                 {
@@ -836,8 +835,6 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                 catch (Exception ex)
                 {
                     _Logger.LogError(ex, AppLoggerMessages.Delegate_FTCM_AcquireWriteLockError);
-
-                    Thread.Sleep(200);
 
                     continue;
                 }
@@ -848,7 +845,6 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
                     if (!obj.isCompleted)
                     {
-                        Thread.Sleep(200);
                         continue;
                     }
 
