@@ -235,6 +235,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
             long totalWrite = 0;
 
             string tempLocation = null;
+            bool allChunksWritten = false;
 
             bool copySuccessfully = true;
             try
@@ -308,6 +309,8 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                         FileTransferEventArgs progressArgs = new(totalSize, totalWrite, BinaryFileTransferType.Upload);
                         OnFileTransferProgress(progressArgs);
                     }
+
+                    allChunksWritten = true;
                 }
                 finally
                 {
@@ -325,8 +328,8 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
                     // The server write is closed even after a failure or cancel, so a partial
                     // upload is still finalised with CloseWriteFile, CloseWriteTempFile or
-                    // CloseWriteSyncFile. Errors here are logged and swallowed, and binaryFileId
-                    // or tempLoc then keep their empty defaults.
+                    // CloseWriteSyncFile. Errors here are logged, and thrown on when every chunk
+                    // was written, so the upload fails instead of returning an empty id or path.
                     try
                     {
                         // tempLocation is null when OpenWriteFile threw, and then there is nothing
@@ -354,6 +357,11 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                     catch (Exception ex)
                     {
                         _Logger.LogError(ex, AppLoggerMessages.Delegate_FTC_TransferEndError);
+
+                        if (allChunksWritten)
+                        {
+                            throw;
+                        }
                     }
                 }
             }

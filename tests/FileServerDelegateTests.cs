@@ -235,6 +235,18 @@ namespace PELDEBEX.ServerCluster.Tests
             Assert.Throws<InvalidParameterException>(() => fileServer.Upload(new FileUploadArgs { LocalFilePath = Path.Combine(_root, "missing.bin") }));
             Assert.Throws<FileTransferException>(() => fileServer.Download(Guid.NewGuid()));
             Assert.Throws<FileTransferException>(() => localFileServer.Download(Guid.NewGuid()));
+
+            // The depot folder goes once the only chunk is written, so the server's close fails.
+            string folder = Path.Combine(_root, "depot");
+            var failingFileServer = NewDelegate(new FileTransferServer(folder));
+            failingFileServer.FileTransferClient.FileTransferProgress += (sender, e) =>
+            {
+                if (e.FileName == null)
+                {
+                    Directory.Delete(folder, true);
+                }
+            };
+            Assert.Throws<FileTransferException>(() => Upload(failingFileServer, 1000, out _));
         }
 
         [Fact]
