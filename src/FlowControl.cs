@@ -63,34 +63,40 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
         {
             var e = new FlowStat(size, delay);
 
-            if (Overflow(_read))
-                _read.Dequeue();
+            lock (_lock)
+            {
+                if (Overflow(_read))
+                    _read.Dequeue();
 
-            _read.Enqueue(e);
+                _read.Enqueue(e);
             
-            Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", e.Bytes, e.Time.TotalMilliseconds);
+                Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", e.Bytes, e.Time.TotalMilliseconds);
 
-            var optimalSize = Optimal(_read);
-            FlowParameters.ChunkWriteSize = optimalSize;
+                var optimalSize = Optimal(_read);
+                FlowParameters.ChunkWriteSize = optimalSize;
             
-            Logger.LogDebug("Set optimal chunk read size to {0}", optimalSize);
+                Logger.LogDebug("Set optimal chunk read size to {0}", optimalSize);
+            }
         }
 
         public void TrackLastRead(int size, TimeSpan delay)
         {
             var e = new FlowStat(size, delay);
 
-            if (Overflow(_write))
-                _write.Dequeue();
+            lock (_lock)
+            {
+                if (Overflow(_write))
+                    _write.Dequeue();
 
-            _write.Enqueue(e);
+                _write.Enqueue(e);
             
-            Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", e.Bytes, e.Time.TotalMilliseconds);
+                Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", e.Bytes, e.Time.TotalMilliseconds);
 
-            var optimalSize = Optimal(_write);
-            FlowParameters.ChunkReadSize = optimalSize;
+                var optimalSize = Optimal(_write);
+                FlowParameters.ChunkReadSize = optimalSize;
             
-            Logger.LogDebug("Set optimal chunk write size to {0}", optimalSize);
+                Logger.LogDebug("Set optimal chunk write size to {0}", optimalSize);
+            }
         }
 
         /// <summary>

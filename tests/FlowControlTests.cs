@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using PELDEBEX.ServerCluster.BinaryFile.Delegate;
 using Xunit;
 
@@ -24,6 +25,19 @@ namespace PELDEBEX.ServerCluster.Tests
 
             Assert.Equal(chunkSize, FlowControl.Instance.FlowParameters.ChunkWriteSize);
             Assert.Equal(chunkSize, FlowControl.Instance.FlowParameters.ChunkReadSize);
+        }
+
+        [Fact]
+        public void SamplesTrackedFromManyThreadsAtOnceAreAllKept()
+        {
+            Parallel.For(0, 100000, i =>
+            {
+                FlowControl.Instance.TrackLastWrite(200000, TimeSpan.FromSeconds(2));
+                FlowControl.Instance.TrackLastRead(200000, TimeSpan.FromSeconds(2));
+            });
+
+            Assert.Equal(131072, FlowControl.Instance.FlowParameters.ChunkWriteSize);
+            Assert.Equal(131072, FlowControl.Instance.FlowParameters.ChunkReadSize);
         }
     }
 }
