@@ -133,7 +133,8 @@ namespace PELDEBEX.ServerCluster.Tests
             Assert.Equal(bytes, File.ReadAllBytes(fileServer.Download(binaryFileId)));
         }
 
-        [Fact]
+        // Waiting downloads must not starve the first one's progress relay of its lock.
+        [Fact(Timeout = 30000)]
         public async Task ConcurrentDownloadsOfOneIdShareTheTransfer()
         {
             var server = NewServer();
@@ -151,7 +152,7 @@ namespace PELDEBEX.ServerCluster.Tests
                 }
             };
 
-            string firstPath = primary.Download(binaryFileId);
+            string firstPath = await Task.Factory.StartNew(() => primary.Download(binaryFileId), TaskCreationOptions.LongRunning);
 
             Assert.Equal(bytes, File.ReadAllBytes(firstPath));
             string secondPath = await secondDownload;
