@@ -34,6 +34,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
         {
             _isLocalTransfer = isLocalTransfer;
             _fileTransferClient = new FileTransferClient(fileTransferServer, rootTempFolder);
+            this.FileTransferClient.FileTransferProgress += OnPropertyChanged;
         }
 
         public FileServerDelegate(IFileTransferServer fileTransferServer, string rootTempFolder)
@@ -54,9 +55,6 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                     // create remote object from _fileServerUri
                     var fileTransferServer = (IFileTransferServer)Activator.GetObject(typeof(IFileTransferServer), _fileServerUri);
                     _fileTransferClient = new FileTransferClient(fileTransferServer, rootTempFolder);
-                    // Only this constructor forwards client progress events, so
-                    // FileTransferProgress never fires for delegates built from an
-                    // IFileTransferServer.
                     this.FileTransferClient.FileTransferProgress += OnPropertyChanged;
                 }
             }
