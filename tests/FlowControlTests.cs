@@ -28,7 +28,7 @@ namespace PELDEBEX.ServerCluster.Tests
         }
 
         [Fact]
-        public void SamplesTrackedFromManyThreadsAtOnceAreAllKept()
+        public void SamplesTrackedFromManyThreadsAtOnceSetBothChunkSizes()
         {
             Parallel.For(0, 100000, i =>
             {
