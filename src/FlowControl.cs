@@ -106,7 +106,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
         private static int Optimal(IEnumerable<FlowStat> e)
         {
             long bytes = 0;
-            var time = TimeSpan.FromSeconds(0d);
+            var time = TimeSpan.Zero;
             foreach (var stat in e)
             {
                 bytes += stat.Bytes;
@@ -115,7 +115,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
             // With no samples, or samples that all took zero time, the rate cannot be computed, so
             // the default is returned instead of dividing by zero.
-            if (time == TimeSpan.FromSeconds(0d))
+            if (time == TimeSpan.Zero)
                 return DEFAULT_CHUNK_SIZE;
 
             var bytesPerSecond = bytes / time.TotalSeconds;
