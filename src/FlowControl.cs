@@ -65,14 +65,14 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
             lock (_lock)
             {
-                if (Overflow(_read))
-                    _read.Dequeue();
+                if (Overflow(_write))
+                    _write.Dequeue();
 
-                _read.Enqueue(e);
+                _write.Enqueue(e);
             
                 Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", e.Bytes, e.Time.TotalMilliseconds);
 
-                var optimalSize = Optimal(_read);
+                var optimalSize = Optimal(_write);
                 FlowParameters.ChunkWriteSize = optimalSize;
             
                 Logger.LogDebug("Set optimal chunk read size to {0}", optimalSize);
@@ -85,14 +85,14 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
             lock (_lock)
             {
-                if (Overflow(_write))
-                    _write.Dequeue();
+                if (Overflow(_read))
+                    _read.Dequeue();
 
-                _write.Enqueue(e);
+                _read.Enqueue(e);
             
                 Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", e.Bytes, e.Time.TotalMilliseconds);
 
-                var optimalSize = Optimal(_write);
+                var optimalSize = Optimal(_read);
                 FlowParameters.ChunkReadSize = optimalSize;
             
                 Logger.LogDebug("Set optimal chunk write size to {0}", optimalSize);
