@@ -61,16 +61,16 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
         public void TrackLastWrite(int size, TimeSpan delay)
         {
-            var e = new FlowStat(size, delay);
+            var stat = new FlowStat(size, delay);
 
             lock (_lock)
             {
                 if (Overflow(_write))
                     _write.Dequeue();
 
-                _write.Enqueue(e);
+                _write.Enqueue(stat);
             
-                Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", e.Bytes, e.Time.TotalMilliseconds);
+                Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", stat.Bytes, stat.Time.TotalMilliseconds);
 
                 var optimalSize = Optimal(_write);
                 FlowParameters.ChunkWriteSize = optimalSize;
@@ -81,16 +81,16 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
         public void TrackLastRead(int size, TimeSpan delay)
         {
-            var e = new FlowStat(size, delay);
+            var stat = new FlowStat(size, delay);
 
             lock (_lock)
             {
                 if (Overflow(_read))
                     _read.Dequeue();
 
-                _read.Enqueue(e);
+                _read.Enqueue(stat);
             
-                Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", e.Bytes, e.Time.TotalMilliseconds);
+                Logger.LogDebug("Last write statistics: {0} bytes per {1} ms", stat.Bytes, stat.Time.TotalMilliseconds);
 
                 var optimalSize = Optimal(_read);
                 FlowParameters.ChunkReadSize = optimalSize;
@@ -103,11 +103,11 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
         /// Derives a chunk size from the total bytes over the total time of every sample in the
         /// queue. The bytes are summed as a long so that many int samples cannot overflow.
         /// </summary>
-        private static int Optimal(IEnumerable<FlowStat> e)
+        private static int Optimal(IEnumerable<FlowStat> stats)
         {
             long bytes = 0;
             var time = TimeSpan.Zero;
-            foreach (var stat in e)
+            foreach (var stat in stats)
             {
                 bytes += stat.Bytes;
                 time += stat.Time;
@@ -128,10 +128,10 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
             return Convert.ToInt32(Math.Pow(2, Math.Ceiling(Math.Log(bytesPerSecond, 2))));
         }
 
-        private static bool Overflow(Queue<FlowStat> e)
+        private static bool Overflow(Queue<FlowStat> stats)
         {
             // The check runs before each enqueue, so a queue holds at most six samples.
-            return e.Count > 5;
+            return stats.Count > 5;
         }
 
         /// <summary>
