@@ -34,7 +34,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
         {
             _isLocalTransfer = isLocalTransfer;
             _fileTransferClient = new FileTransferClient(fileTransferServer, rootTempFolder);
-            this.FileTransferClient.FileTransferProgress += OnPropertyChanged;
+            this.FileTransferClient.FileTransferProgress += FileTransferClient_FileTransferProgress;
         }
 
         public FileServerDelegate(IFileTransferServer fileTransferServer, string rootTempFolder)
@@ -55,7 +55,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                     // create remote object from _fileServerUri
                     var fileTransferServer = (IFileTransferServer)Activator.GetObject(typeof(IFileTransferServer), _fileServerUri);
                     _fileTransferClient = new FileTransferClient(fileTransferServer, rootTempFolder);
-                    this.FileTransferClient.FileTransferProgress += OnPropertyChanged;
+                    this.FileTransferClient.FileTransferProgress += FileTransferClient_FileTransferProgress;
                 }
             }
         }
@@ -164,7 +164,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
             return this.FileTransferClient.DownloadFile(filePath, isDownTemp);
         }
 
-        private void OnPropertyChanged(object sender, FileTransferEventArgs e)
+        private void FileTransferClient_FileTransferProgress(object sender, FileTransferEventArgs e)
         {
             OnFileTransferProgress(e);
         }
