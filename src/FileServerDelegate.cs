@@ -96,11 +96,9 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
             var fileInfo = new TransferFileInfo(fileUploadArgs);
             // Local transfer casts the client to ILocalFileTransferClient, so its upload overload
             // is used instead of the base one.
-            var res = _isLocalTransfer
+            return _isLocalTransfer
                 ? ((ILocalFileTransferClient)this.FileTransferClient).UploadFile(fileInfo)
                 : this.FileTransferClient.UploadFile(fileInfo);
-
-            return res;
         }
 
         public string Download(string filePath)

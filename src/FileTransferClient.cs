@@ -84,7 +84,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
         public Guid UploadFile(TransferFileInfo transferFileInfo)
         {
-            uploadFile(transferFileInfo, UploadFileOption.Depotfile, out Guid guid, out string tempFile);
+            uploadFile(transferFileInfo, UploadFileOption.Depotfile, out Guid guid, out _);
 
             return guid;
         }
@@ -95,7 +95,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
             TransferFileInfo transferFileInfo = new TransferFileInfo(filename, null, null, default(BinaryFileUploadType));
 
-            uploadFile(transferFileInfo, UploadFileOption.Depotfile, out Guid guid, out string tempFile);
+            uploadFile(transferFileInfo, UploadFileOption.Depotfile, out Guid guid, out _);
 
             return guid;
         }
@@ -106,7 +106,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
             TransferFileInfo transferFileInfo = new TransferFileInfo(filename, null, null, default(BinaryFileUploadType));
 
-            uploadFile(transferFileInfo, UploadFileOption.Tempfile, out Guid binaryFileId, out string loc);
+            uploadFile(transferFileInfo, UploadFileOption.Tempfile, out _, out string loc);
 
             return loc;
         }
@@ -120,16 +120,12 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
         public string DownloadFile(Guid binaryFileId)
         {
-            string loc = downloadFromDepot(DownloadFileOption.BinaryFileId, binaryFileId, null, false);
-
-            return loc;
+            return downloadFromDepot(DownloadFileOption.BinaryFileId, binaryFileId, null, false);
         }
 
         public string DownloadFile(string filename, bool delete)
         {
-            string loc = downloadFromDepot(DownloadFileOption.Tempfile, Guid.Empty, filename, delete);
-
-            return loc;
+            return downloadFromDepot(DownloadFileOption.Tempfile, Guid.Empty, filename, delete);
         }
 
         public string DownloadSyncFile(string[] filenames)
