@@ -637,7 +637,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                 do
                 {
                     comparand = fileTransferProgressHandler;
-                    fileTransferProgressHandler = System.Threading.Interlocked.CompareExchange<FileTransferEventHandler>(ref _fileTransferProgress, comparand + value, comparand);
+                    fileTransferProgressHandler = Interlocked.CompareExchange(ref _fileTransferProgress, comparand + value, comparand);
                 }
                 while (fileTransferProgressHandler != comparand);
             }
@@ -650,7 +650,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                 do
                 {
                     comparand = fileTransferProgressHandler;
-                    fileTransferProgressHandler = System.Threading.Interlocked.CompareExchange<FileTransferEventHandler>(ref _fileTransferProgress, comparand - value, comparand);
+                    fileTransferProgressHandler = Interlocked.CompareExchange(ref _fileTransferProgress, comparand - value, comparand);
                 }
                 while (fileTransferProgressHandler != comparand);
             }
@@ -746,7 +746,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                     ifPrimary = true;
 
                     ClientGroup obj = new ClientGroup(binaryFileId, client);
-                    client.FileTransferProgress += new FileTransferEventHandler(Client_FileTransferProgress);
+                    client.FileTransferProgress += Client_FileTransferProgress;
 
                     mClientMap[binaryFileId] = obj;
                 }
@@ -809,7 +809,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
                         continue;
                     }
 
-                    obj.GetPrimaryClient().FileTransferProgress -= new FileTransferEventHandler(Client_FileTransferProgress);
+                    obj.GetPrimaryClient().FileTransferProgress -= Client_FileTransferProgress;
 
                     mClientMap.Remove(binaryFileId);
                 }
