@@ -91,7 +91,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
         public Guid UploadFile(string filename)
         {
-            IsValidFilename(filename);
+            ValidateFilename(filename);
 
             TransferFileInfo transferFileInfo = new TransferFileInfo(filename, null, null, default(BinaryFileUploadType));
 
@@ -102,7 +102,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
         public string UploadTempFile(string filename)
         {
-            IsValidFilename(filename);
+            ValidateFilename(filename);
 
             TransferFileInfo transferFileInfo = new TransferFileInfo(filename, null, null, default(BinaryFileUploadType));
 
@@ -152,9 +152,9 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
 
         /// <summary>
         /// Throws InvalidParameterException when the name is null or empty, or when the file does
-        /// not exist. It returns nothing.
+        /// not exist.
         /// </summary>
-        private static void IsValidFilename(string filename)
+        private static void ValidateFilename(string filename)
         {
             if (string.IsNullOrEmpty(filename))
             {
@@ -222,7 +222,7 @@ namespace PELDEBEX.ServerCluster.BinaryFile.Delegate
             string filename = transferFileInfo.LocalFilePath;
 
             // Ensure the given file is existed
-            IsValidFilename(filename);
+            ValidateFilename(filename);
 
             _Logger.LogDebug(AppLoggerMessages.Delegate_FTC_UploadFileStart, filename);
 
